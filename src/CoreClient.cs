@@ -115,6 +115,7 @@ namespace Lanralin.CoreClient
         private ConcurrentDictionary<string, string> m_AccountNamesCache = new ConcurrentDictionary<string, string>();
         private ConcurrentDictionary<string, bool> m_AccountsToGet = new ConcurrentDictionary<string, bool>();
         private volatile bool m_NeedSetDownloadsTimer = true;
+        private volatile bool m_EndUpdates;
 
         static CoreClient()
         {
@@ -1908,7 +1909,7 @@ namespace Lanralin.CoreClient
             }
 
             List<ICoreInfoUser> users = new List<ICoreInfoUser>();
-            while (true)
+            while (!m_EndUpdates)
             {
                 if (m_ConnectionStatus == ConnectionStatus.Online)
                 {
@@ -2966,21 +2967,22 @@ namespace Lanralin.CoreClient
 
         public void EndUpdates()
         {
+            m_EndUpdates = true;
             if (m_ClusterUpdatesThread != null)
             {
-                m_ClusterUpdatesThread.Abort();
+                m_ClusterUpdatesThread.Join();
             }
             if (m_CoreInfoThread != null)
             {
-                m_CoreInfoThread.Abort();
+                m_CoreInfoThread.Join();
             }
             if (m_LanralinHistDataThread != null)
             {
-                m_LanralinHistDataThread.Abort();
+                m_LanralinHistDataThread.Join();
             }
             if (m_TradesThread != null)
             {
-                m_TradesThread.Abort();
+                m_TradesThread.Join();
             }
         }
 
@@ -2994,7 +2996,7 @@ namespace Lanralin.CoreClient
                 Logger.WriteVerbose("CoreClient.DoClusterUpdates starting");
             } 
                     
-            while (true)
+            while (!m_EndUpdates)
             {               
                 if (DEBUG && m_ConnectionStatus != ConnectionStatus.Online)
                 {
@@ -4214,7 +4216,7 @@ namespace Lanralin.CoreClient
                 upNaMax = 1;
             }
 
-            while (true)
+            while (!m_EndUpdates)
             {
                 if (m_ConnectionStatus != ConnectionStatus.Online || m_NextHistUpdate > DateTime.Now)
                 {
@@ -4386,7 +4388,7 @@ namespace Lanralin.CoreClient
             }
 
             int interval = 20;
-            while (true)
+            while (!m_EndUpdates)
             {
                 if (m_ConnectionStatus != ConnectionStatus.Online || m_NextTradeUpdate > DateTime.Now)
                 {
