@@ -86,6 +86,9 @@ namespace Lanralin.CoreServer
             {
                 m_Values[Key(seccode, field, context)] = value;
             }
+            if (NoCase.Equals(field, "last"))
+                OnPrice(seccode, value);
+            CheckAlerts(seccode, field);
             return "";
         }
 

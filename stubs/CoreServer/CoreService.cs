@@ -40,6 +40,8 @@ namespace Lanralin.CoreServer
             m_Perms = Attr(m_Data, "Perms");
             m_HierChanged = m_UdfLoaded = m_AccountsUpdate = m_ParamsUpdate = DateTime.Now;
             LoadRT();
+            LoadHist();
+            LoadAccounts();
         }
 
         static string Attr(XElement e, string name)
