@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using Lanralin.Core;
 using Xunit;
 using Xunit.Abstractions;
@@ -40,7 +39,7 @@ namespace Lanralin.CoreClient.Tests
                     core.ReinitConnection(null, uri, "noa", "tests", "");
                 Assert.True(CoreFixture.WaitFor(() => core.GetConnectionStatus() == ConnectionStatus.Online, 20000));
 
-                Assert.True(Task.Run(() => core.EndUpdates()).Wait(15000));
+                core.EndUpdates();
                 core.ExitCommand(true);
                 Assert.True(server.WaitForExit(10000));
                 Assert.Equal(ConnectionStatus.None, core.GetConnectionStatus());

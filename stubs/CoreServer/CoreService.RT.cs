@@ -124,10 +124,15 @@ namespace Lanralin.CoreServer
             return SidError(sid) == null && m_FieldChains.TryGetValue(symbol ?? "", out fc) ? fc : null;
         }
 
+        /// <summary>
+        /// The item's info; for an item unknown, one named with the error.
+        /// </summary>
         public ItemInfo GetItemInfo(string sid, string symbol)
         {
             ItemRec i;
-            return SidError(sid) == null && m_Items.TryGetValue(symbol ?? "", out i) ? i.Info : null;
+            if (SidError(sid) == null && m_Items.TryGetValue(symbol ?? "", out i))
+                return i.Info;
+            return new ItemInfo(symbol, SidError(sid) ?? "!error!ITM!Unknown item " + symbol);
         }
 
         public ItemInfo[] GetMultiItemInfo(string sid, MultiSymbolRequest symbols)
