@@ -3516,7 +3516,7 @@ namespace Lanralin.CoreClient
             }
 
             progress(string.Format("Filtering Done. Getting values for {0} rows and {1} columns in chunks of {2} rows", rowCount, colCount, rowsPerChuck));
-            while (rowStart < rowCount || rowCount == -1)
+            while (rowStart <= rowCount || rowCount == -1)
             {
                 int rowEnd = -1;
                 if (rowCount != -1)

@@ -42,7 +42,7 @@ namespace Lanralin.CoreClient.Tests
                 core.EndUpdates();
                 core.ExitCommand(true);
                 Assert.True(server.WaitForExit(10000));
-                Assert.Equal(ConnectionStatus.None, core.GetConnectionStatus());
+                Assert.True(CoreFixture.WaitFor(() => core.GetConnectionStatus() == ConnectionStatus.None));
             }
             finally
             {

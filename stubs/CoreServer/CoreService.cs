@@ -38,7 +38,8 @@ namespace Lanralin.CoreServer
             m_Dir = Path.GetDirectoryName(dataFile);
             m_Port = port;
             m_Perms = Attr(m_Data, "Perms");
-            m_HierChanged = m_UdfLoaded = m_AccountsUpdate = m_ParamsUpdate = DateTime.Now;
+            DateTime written = File.GetLastWriteTime(dataFile);
+            m_HierChanged = m_UdfLoaded = m_AccountsUpdate = m_ParamsUpdate = written.AddTicks(-(written.Ticks % TimeSpan.TicksPerSecond));
             LoadRT();
             LoadHist();
             LoadAccounts();

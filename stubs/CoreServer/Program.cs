@@ -75,30 +75,74 @@ namespace Lanralin.CoreServer
         }
 
         /// <summary>
-        /// Mono's net.tcp listener loses the next connection after a client aborts its session
-        /// without the End record (0x07) that a closing client sends. Each client connection goes
-        /// through this relay to the service host, which ends an aborted session with that record
-        /// and waits for the host to close it.
+        /// Mono's net.tcp listener now and then loses a new connection (it is accepted and never
+        /// served), most of all right after a client aborts its session without the End record (0x07)
+        /// that a closing client sends. Each client connection goes through this relay: it hands the
+        /// client's preamble (its records up to PreambleEnd, 0x0C) to the service host until the host
+        /// acknowledges it (0x0B), on a new connection after 2 s without an answer; then it relays
+        /// both ways, and ends a session that its client left with the End record.
         /// </summary>
         static void Relay(TcpListener listener, int backend)
         {
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                new Thread(() =>
+                new Thread(() => Serve(client, backend)) { IsBackground = true }.Start();
+            }
+        }
+
+        static void Serve(TcpClient client, int backend)
+        {
+            using (client)
+            {
+                NetworkStream c = client.GetStream();
+                MemoryStream preamble = new MemoryStream();
+                byte[] buf = new byte[4096];
+                int n;
+                do
                 {
-                    using (client)
-                    using (TcpClient server = new TcpClient("127.0.0.1", backend))
+                    n = c.Read(buf, 0, buf.Length);
+                    if (n <= 0)
+                        return;
+                    preamble.Write(buf, 0, n);
+                }
+                while (buf[n - 1] != 0x0C);
+
+                TcpClient server = null;
+                for (int tries = 0; server == null && tries < 20; tries++)
+                {
+                    TcpClient tried = new TcpClient("127.0.0.1", backend) { ReceiveTimeout = 2000 };
+                    try
                     {
-                        NetworkStream c = client.GetStream(), s = server.GetStream();
-                        new Thread(() =>
-                        {
-                            Copy(c, s);
-                            try { s.WriteByte(7); } catch (IOException) { } catch (ObjectDisposedException) { }
-                        }) { IsBackground = true }.Start();
-                        Copy(s, c);
+                        tried.GetStream().Write(preamble.ToArray(), 0, (int)preamble.Length);
+                        if (tried.GetStream().ReadByte() == 0x0B)
+                            server = tried;
                     }
-                }) { IsBackground = true }.Start();
+                    catch (IOException) { }
+                    if (server == null)
+                    {
+                        tried.Close();
+                        Thread.Sleep(300);
+                    }
+                }
+                if (server == null)
+                    return;
+
+                using (server)
+                {
+                    server.ReceiveTimeout = 0;
+                    NetworkStream s = server.GetStream();
+                    c.WriteByte(0x0B);
+                    Thread up = new Thread(() =>
+                    {
+                        Copy(c, s);
+                        try { s.WriteByte(7); } catch (IOException) { } catch (ObjectDisposedException) { }
+                    }) { IsBackground = true };
+                    up.Start();
+                    Copy(s, c);
+                    client.Close();
+                    up.Join();
+                }
             }
         }
 
