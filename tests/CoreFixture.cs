@@ -29,6 +29,8 @@ namespace Lanralin.CoreClient.Tests
             Core.RegisterCoreClientUser(Main);
             Assert.True(Core.Initialize(null, Uri, "dana", "", "tests", "1.0", 100, ""));
             Assert.True(WaitFor(() => Core.GetConnectionStatus() == ConnectionStatus.Online, 20000));
+            // the info thread's first pass takes the permissions and clears the caches
+            Assert.True(WaitFor(() => Main.Permissions > 0));
         }
 
         public static string ServerDir
@@ -59,6 +61,7 @@ namespace Lanralin.CoreClient.Tests
                 RedirectStandardOutput = true,
                 UseShellExecute = false
             };
+            psi.Environment["MONO_THREADS_PER_CPU"] = "100"; // see stubs/CoreServer/Program.cs
             Process p = Process.Start(psi);
             Assert.StartsWith("Core stand-in on", p.StandardOutput.ReadLine());
             return p;

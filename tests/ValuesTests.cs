@@ -66,19 +66,27 @@ namespace Lanralin.CoreClient.Tests
             int connected = f.Main.Connected;
             f.RestartServer();
             Assert.True(CoreFixture.WaitFor(() => f.Main.Connected > connected, 20000));
+            // the info thread's next pass (every 3 s) may still reset the field cache for an earlier change of Core
+            System.Threading.Thread.Sleep(3500);
             Assert.Contains("change", f.Core.GetCachedFields());
             Assert.Contains("LUMI", f.Core.GetCachedItems());
 
             f.Server.Kill();
             f.Server.WaitForExit();
-            Assert.True(CoreFixture.WaitFor(() => f.Core.GetConnectionStatus() != ConnectionStatus.Online));
-            Assert.Equal("שינוי", f.Core.GetFieldInfo("change").Caption);
-            Assert.Equal("לאומי", f.Core.GetItemName("LUMI"));
-            Assert.Equal("מתעדכן", f.Core.GetFieldInfo("volume").Caption);
-            Assert.Equal("!error!COM!No Connection", f.Core.GetData("TEVA", "last"));
-
-            f.Server = CoreFixture.StartServer(f.Port);
-            Assert.True(CoreFixture.WaitFor(() => f.Core.GetConnectionStatus() == ConnectionStatus.Online, 20000));
+            try
+            {
+                Assert.True(CoreFixture.WaitFor(() => f.Core.GetConnectionStatus() != ConnectionStatus.Online));
+                Assert.Equal("שינוי", f.Core.GetFieldInfo("change").Caption);
+                Assert.Equal("לאומי", f.Core.GetItemName("LUMI"));
+                Assert.Equal("מתעדכן", f.Core.GetFieldInfo("volume").Caption);
+                Assert.Equal("!error!COM!No Connection", f.Core.GetData("TEVA", "last"));
+                Assert.Equal("#N/A", f.Core.GetSpreadSheetData("RT", "A1", new[] { "TEVA", "last" }));
+            }
+            finally
+            {
+                f.Server = CoreFixture.StartServer(f.Port);
+                Assert.True(CoreFixture.WaitFor(() => f.Core.GetConnectionStatus() == ConnectionStatus.Online, 20000));
+            }
         }
     }
 }

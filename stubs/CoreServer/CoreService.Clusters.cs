@@ -74,7 +74,7 @@ namespace Lanralin.CoreServer
         public string[] GetMultiClusterId(string sid, MultiClusterIdRequest req)
         {
             string err = SidError(sid);
-            return req.Clusters.Select(q => err ?? (q == null ? "" : NewClusterId(q))).ToArray();
+            return All(req.Clusters).Select(q => err ?? (q == null ? "" : NewClusterId(q))).ToArray();
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Lanralin.CoreServer
         public MultiClusterResponse GetMultiClustersUpdates(string sid, MultiClusterRequest clusters)
         {
             List<ClusterResponse> ret = new List<ClusterResponse>();
-            foreach (ClusterRequest r in clusters.Requests)
+            foreach (ClusterRequest r in All(clusters.Requests))
             {
                 CellArrayResponse resp = Updates(sid, r.ClusterId, r.RowStart, r.RowEnd, r.ColumnStart, r.ColumnEnd);
                 if (!r.ClusterId.StartsWith("del:"))

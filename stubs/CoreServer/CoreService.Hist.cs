@@ -111,7 +111,7 @@ namespace Lanralin.CoreServer
 
         public MultiHistDataResponse MultiGetHistData(string sid, MultiHistDataRequest requests)
         {
-            return new MultiHistDataResponse { Error = SidError(sid) ?? "", Responses = requests.Requests.Select(r => Hist(sid, r)).ToArray() };
+            return new MultiHistDataResponse { Error = SidError(sid) ?? "", Responses = All(requests.Requests).Select(r => Hist(sid, r)).ToArray() };
         }
 
         /// <summary>
@@ -121,21 +121,24 @@ namespace Lanralin.CoreServer
         public MultiAggTradesResponse MultiGetAggTrades(string sid, MultiHistDataRequest requests)
         {
             List<AggTradesResponse> ret = new List<AggTradesResponse>();
-            foreach (HistDataRequest r in requests.Requests)
+            foreach (HistDataRequest r in All(requests.Requests))
             {
                 HistDataResponse h = Hist(sid, r);
                 AggTradesResponse a = new AggTradesResponse { ID = r.ID, Error = h.Error, Values = new TradeInfoExList() };
                 lock (m_Hist)
                 {
                     TradeInfoExList trades;
+                    ChartPointInfoList all;
                     m_Trades.TryGetValue(r.Seccode, out trades);
-                    for (int i = 0; i < h.Values.Count; i++)
+                    m_Hist.TryGetValue(HistKey(r.Seccode, r.DataKind, r.Cycle), out all);
+                    foreach (ChartPointInfo p in h.Values)
                     {
-                        DateTime end = i + 1 < h.Values.Count ? h.Values[i + 1].Time : DateTime.MaxValue;
-                        TradeInfoEx[] inPoint = (trades ?? new TradeInfoExList()).Where(t => t.Time >= h.Values[i].Time && t.Time < end).ToArray();
+                        ChartPointInfo next = all.FirstOrDefault(x => x.Time > p.Time);
+                        DateTime end = next == null ? DateTime.MaxValue : next.Time;
+                        TradeInfoEx[] inPoint = (trades ?? new TradeInfoExList()).Where(t => t.Time >= p.Time && t.Time < end).ToArray();
                         a.Values.Add(new TradeInfoEx
                         {
-                            Time = h.Values[i].Time, Count = inPoint.Length, Volume = inPoint.Sum(t => t.Volume),
+                            Time = p.Time, Count = inPoint.Length, Volume = inPoint.Sum(t => t.Volume),
                             Price = inPoint.Length == 0 ? 0 : inPoint.Last().Price
                         });
                     }
@@ -202,7 +205,7 @@ namespace Lanralin.CoreServer
 
         public MultiLanralinTradeExResponse MultiGetTradesEx(string sid, MultiLanralinTradeRequest requests)
         {
-            return new MultiLanralinTradeExResponse { Error = SidError(sid) ?? "", Responses = requests.Requests.Select(r => Trades(sid, r)).ToArray() };
+            return new MultiLanralinTradeExResponse { Error = SidError(sid) ?? "", Responses = All(requests.Requests).Select(r => Trades(sid, r)).ToArray() };
         }
     }
 }

@@ -115,7 +115,7 @@ namespace Lanralin.CoreServer
 
         public FieldInfo[] GetMultiFieldInfo(string sid, MultiSymbolRequest symbols)
         {
-            return SidError(sid) != null ? new FieldInfo[0] : symbols.Symbols.Where(m_Fields.ContainsKey).Select(s => m_Fields[s]).ToArray();
+            return SidError(sid) != null ? new FieldInfo[0] : All(symbols.Symbols).Where(m_Fields.ContainsKey).Select(s => m_Fields[s]).ToArray();
         }
 
         public FieldChain GetFieldChain(string sid, string symbol)
@@ -137,7 +137,7 @@ namespace Lanralin.CoreServer
 
         public ItemInfo[] GetMultiItemInfo(string sid, MultiSymbolRequest symbols)
         {
-            return SidError(sid) != null ? new ItemInfo[0] : symbols.Symbols.Where(m_Items.ContainsKey).Select(s => m_Items[s].Info).ToArray();
+            return SidError(sid) != null ? new ItemInfo[0] : All(symbols.Symbols).Where(m_Items.ContainsKey).Select(s => m_Items[s].Info).ToArray();
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace Lanralin.CoreServer
         public string[] RtdList(string sid, SpreadFuncInfo[] funcs)
         {
             string err = SidError(sid);
-            return funcs.Select(f => err ?? Evaluate(f)).ToArray();
+            return All(funcs).Select(f => err ?? Evaluate(f)).ToArray();
         }
 
         public string Rtd(string sid, string topic, string cellContext, string[] args)

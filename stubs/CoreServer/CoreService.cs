@@ -51,6 +51,14 @@ namespace Lanralin.CoreServer
             return a == null ? "" : a.Value;
         }
 
+        /// <summary>
+        /// A list that came in a request; one sent empty may arrive as null.
+        /// </summary>
+        static IEnumerable<T> All<T>(IEnumerable<T> list)
+        {
+            return list ?? Enumerable.Empty<T>();
+        }
+
         static string Text(DateTime t)
         {
             return t.ToString(DateTimeParser.Format, CultureInfo.InvariantCulture);

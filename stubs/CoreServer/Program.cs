@@ -1,7 +1,9 @@
 // STAND-IN: a small working replacement of the Core, the server this library talks to, which is not
 // here. One ServiceHost serves every Core service at net.tcp://localhost:<port>/Lanralin/Core/<Name>
 // from in-memory state seeded from one data file (core-data.xml beside it unless another is named).
-// Run: mono CoreServer.exe [port (4070)] [data file]
+// Run: MONO_THREADS_PER_CPU=100 mono CoreServer.exe [port (4070)] [data file]
+// (Mono's service host holds a pool thread for each open session, and grows its pool fast enough
+// only with that setting; SetMinThreads does not change it.)
 using System;
 using System.IO;
 using System.Net;
@@ -28,6 +30,7 @@ namespace Lanralin.CoreServer
             binding.MaxBufferSize = 9999999;
             binding.ReaderQuotas.MaxStringContentLength = 9999999;
             binding.ReaderQuotas.MaxArrayLength = 9999999;
+            binding.ReceiveTimeout = TimeSpan.FromDays(1);
 
             Add(host, typeof(ILanralinInfo), binding, "LanralinInfo", port, backend);
             Add(host, typeof(ILanralinSession), binding, "LanralinSession", port, backend);
@@ -75,28 +78,85 @@ namespace Lanralin.CoreServer
         }
 
         /// <summary>
-        /// Mono's net.tcp listener now and then loses a new connection (it is accepted and never
-        /// served), most of all right after a client aborts its session without the End record (0x07)
-        /// that a closing client sends. Each client connection goes through this relay: it hands the
-        /// client's preamble (its records up to PreambleEnd, 0x0C) to the service host until the host
-        /// acknowledges it (0x0B), on a new connection after 2 s without an answer; then it relays
-        /// both ways, and ends a session that its client left with the End record.
+        /// Mono's net.tcp listener often loses a new connection (it is accepted and never served),
+        /// most of all while it ends other sessions. Each client connection goes through this relay
+        /// to the service host: it reads the client's preamble (its records up to PreambleEnd, 0x0C),
+        /// opens a host session with it and answers it (0x0B), relays both ways, and ends a session
+        /// that its client left with the End record (0x07). Host sessions are opened and ended one at
+        /// a time.
         /// </summary>
         static void Relay(TcpListener listener, int backend)
         {
+            object gate = new object();
             while (true)
             {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => Serve(client, backend)) { IsBackground = true }.Start();
+                TcpClient client;
+                try
+                {
+                    client = listener.AcceptTcpClient();
+                }
+                catch (SocketException)
+                {
+                    continue;
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
+                new Thread(() => Serve(client, backend, gate)) { IsBackground = true }.Start();
             }
         }
 
-        static void Serve(TcpClient client, int backend)
+        /// <summary>
+        /// A host session opened with the preamble, on a new connection after 1 s without an answer
+        /// (for 50 s at most); null when none opens.
+        /// </summary>
+        static TcpClient Open(int backend, byte[] preamble, object gate)
+        {
+            lock (gate)
+            {
+                for (DateTime end = DateTime.Now.AddSeconds(50); DateTime.Now < end; )
+                {
+                    TcpClient tried = new TcpClient();
+                    try
+                    {
+                        if (tried.ConnectAsync("127.0.0.1", backend).Wait(1000))
+                        {
+                            tried.ReceiveTimeout = 1000;
+                            tried.GetStream().Write(preamble, 0, preamble.Length);
+                            if (tried.GetStream().ReadByte() == 0x0B)
+                            {
+                                tried.ReceiveTimeout = 0;
+                                return tried;
+                            }
+                        }
+                    }
+                    catch (IOException) { }
+                    catch (AggregateException) { Thread.Sleep(100); }
+                    tried.Close();
+                }
+            }
+            return null;
+        }
+
+        static void Serve(TcpClient client, int backend, object gate)
+        {
+            try
+            {
+                Relay(client, backend, gate);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("relay: " + e.Message);
+            }
+        }
+
+        static void Relay(TcpClient client, int backend, object gate)
         {
             using (client)
             {
                 NetworkStream c = client.GetStream();
-                MemoryStream preamble = new MemoryStream();
+                MemoryStream read = new MemoryStream();
                 byte[] buf = new byte[4096];
                 int n;
                 do
@@ -104,44 +164,30 @@ namespace Lanralin.CoreServer
                     n = c.Read(buf, 0, buf.Length);
                     if (n <= 0)
                         return;
-                    preamble.Write(buf, 0, n);
+                    read.Write(buf, 0, n);
                 }
                 while (buf[n - 1] != 0x0C);
-
-                TcpClient server = null;
-                for (int tries = 0; server == null && tries < 20; tries++)
-                {
-                    TcpClient tried = new TcpClient("127.0.0.1", backend) { ReceiveTimeout = 2000 };
-                    try
-                    {
-                        tried.GetStream().Write(preamble.ToArray(), 0, (int)preamble.Length);
-                        if (tried.GetStream().ReadByte() == 0x0B)
-                            server = tried;
-                    }
-                    catch (IOException) { }
-                    if (server == null)
-                    {
-                        tried.Close();
-                        Thread.Sleep(300);
-                    }
-                }
+                TcpClient server = Open(backend, read.ToArray(), gate);
                 if (server == null)
                     return;
 
                 using (server)
                 {
-                    server.ReceiveTimeout = 0;
                     NetworkStream s = server.GetStream();
+                    ManualResetEvent closed = new ManualResetEvent(false);
                     c.WriteByte(0x0B);
-                    Thread up = new Thread(() =>
+                    new Thread(() =>
                     {
                         Copy(c, s);
-                        try { s.WriteByte(7); } catch (IOException) { } catch (ObjectDisposedException) { }
-                    }) { IsBackground = true };
-                    up.Start();
+                        lock (gate)
+                        {
+                            try { s.WriteByte(7); } catch (IOException) { } catch (ObjectDisposedException) { }
+                            closed.WaitOne(1000);
+                        }
+                    }) { IsBackground = true }.Start();
                     Copy(s, c);
+                    closed.Set();
                     client.Close();
-                    up.Join();
                 }
             }
         }
