@@ -85,5 +85,28 @@ namespace Lanralin.CoreClient.Tests
             Assert.True(Online());
             Assert.Equal("http://localhost:4071/chat", f.Core.GetChatUrl());
         }
+
+        [Fact]
+        public void LogsInThroughTheDealer()
+        {
+            f.Core.ReinitConnection("http://localhost:" + f.Port + "/dealer", "", "dana", "tests", "");
+            try
+            {
+                Assert.True(Online());
+                CoreToken token;
+                Assert.True(CoreToken.TryParse(f.Core.LoginToken, out token, true));
+                Assert.Equal(("dealer", "dana"), (token.Kind, token.UserId));
+                Assert.Equal(Security.CalcTokenHash(f.Core.LoginToken).ToString(), f.Core.SessionId);
+                Assert.Equal(token.Id, f.Core.TokenId);
+                Assert.Equal((f.Uri, ""), (f.Core.CoreUrl, f.Core.GetInternetConnectionLastError()));
+                Assert.Equal("http://localhost:" + (f.Port + 1) + "/chat", f.Core.GetChatUrl());
+                Assert.Equal("מניות", f.Core.GetCoreUserProperty("Desk"));
+            }
+            finally
+            {
+                f.Core.ReinitConnection(null, f.Uri, "dana", "tests", "");
+                Assert.True(Online());
+            }
+        }
     }
 }

@@ -73,7 +73,10 @@ namespace Lanralin.CoreClient.Tests
         public static string DataCopy(string from, string to)
         {
             string path = Path.Combine(Path.GetTempPath(), "core-data-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(path, File.ReadAllText(Path.Combine(ServerDir, "core-data.xml")).Replace(from, to));
+            string data = Path.Combine(ServerDir, "core-data.xml");
+            File.WriteAllText(path, File.ReadAllText(data).Replace(from, to));
+            // the Core's change times come from its data file's: the copy's are the same
+            File.SetLastWriteTime(path, File.GetLastWriteTime(data));
             return path;
         }
 
