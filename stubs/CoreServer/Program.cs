@@ -43,6 +43,7 @@ namespace Lanralin.CoreServer
             Add(host, typeof(IAlertService), binding, "LanralinAlert", port, backend);
             Add(host, typeof(ICoreHubService), binding, "CoreHub", port, backend);
             Add(host, typeof(INewsService), binding, "LanralinNews", port, backend);
+            // Mono's defaults (10 sessions, 16 calls) are fewer than one client's twelve sessions
             host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentCalls = 1000, MaxConcurrentSessions = 10000, MaxConcurrentInstances = 10000 });
             host.Open();
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
