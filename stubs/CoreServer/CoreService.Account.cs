@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 using Lanralin.Core;
 
@@ -106,15 +105,10 @@ namespace Lanralin.CoreServer
             string user = UserOf(sid);
             if (user == null)
                 return SidError(sid);
-            XElement elm;
-            try
-            {
-                elm = XElement.Parse(metadata);
-            }
-            catch (XmlException e)
-            {
-                return "!error!XML!" + e.Message;
-            }
+            string err;
+            XElement elm = ParseXml(metadata, out err);
+            if (elm == null)
+                return err;
             lock (m_Metadata)
             {
                 string key = user + "\n" + kind + "\n" + action;
@@ -157,15 +151,9 @@ namespace Lanralin.CoreServer
             string err = SidError(sid);
             if (err != null)
                 return err;
-            XElement p;
-            try
-            {
-                p = XElement.Parse(xml);
-            }
-            catch (XmlException e)
-            {
-                return "!error!XML!" + e.Message;
-            }
+            XElement p = ParseXml(xml, out err);
+            if (p == null)
+                return err;
             lock (m_Params)
             {
                 m_Params.ReplaceAll(p.Nodes());

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 using Lanralin.Core;
 
@@ -20,15 +19,10 @@ namespace Lanralin.CoreServer
         /// </summary>
         static Alert ReadAlert(string xml)
         {
-            XElement e;
-            try
-            {
-                e = XElement.Parse(xml);
-            }
-            catch (XmlException)
-            {
+            string err;
+            XElement e = ParseXml(xml, out err);
+            if (e == null)
                 return null;
-            }
             int id;
             int.TryParse(Attr(e, "Id"), out id);
             return new Alert

@@ -79,8 +79,8 @@ namespace Lanralin.CoreServer
 
         public string UpdateData(string sid, string seccode, string field, string context, string value)
         {
-            string err = SidError(sid) ?? (CoreResult.IsCoreError(Value(seccode, field, context)) ? Value(seccode, field, context) : null);
-            if (err != null)
+            string err = SidError(sid) ?? Value(seccode, field, context);
+            if (CoreResult.IsCoreError(err))
                 return err;
             lock (m_Values)
             {

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
 using Lanralin.Core;
 using Lanralin.Misc;
@@ -49,6 +50,23 @@ namespace Lanralin.CoreServer
         {
             XAttribute a = e == null ? null : e.Attribute(name);
             return a == null ? "" : a.Value;
+        }
+
+        /// <summary>
+        /// The XML text read, or null and the reason in err where it is no XML.
+        /// </summary>
+        static XElement ParseXml(string xml, out string err)
+        {
+            err = null;
+            try
+            {
+                return XElement.Parse(xml);
+            }
+            catch (XmlException e)
+            {
+                err = "!error!XML!" + e.Message;
+                return null;
+            }
         }
 
         /// <summary>
