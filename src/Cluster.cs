@@ -291,7 +291,8 @@ namespace Lanralin.CoreClient
         public void OnError( string err)
         {
             // m_Owner is null after Destroy.
-            m_Owner.OnClusterError(err);
+            if (m_Owner != null)
+                m_Owner.OnClusterError(err);
         }
         
         bool ClusterItemsChanged( HashSet<Item> oldItems)

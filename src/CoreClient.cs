@@ -157,7 +157,7 @@ namespace Lanralin.CoreClient
                 if (node == null || !node.IsChain || node.IsEmpty || node.Content == null || node.Content.Length == 0)
                 {
                     Logger.WriteWarning("AceBase.InitBaseAssets() - no chain {0}", chain.Symbol);
-                    return;
+                    continue;
                 }
 
                 Lanralin.Core.ItemInfo first = node.Content[0];
@@ -630,12 +630,13 @@ namespace Lanralin.CoreClient
         
         public bool TestConnection(string uri)
         {
+            LanralinInfoClient infoSrv = null;
             try
             {
                 NetTcpBinding bind;
                 EndpointAddress ed;
                 GetServiceInfo(uri + "/Lanralin/Core/LanralinInfo", out bind, out ed);
-                LanralinInfoClient infoSrv = new Lanralin.CoreClient.Services.LanralinInfoClient(bind, ed);
+                infoSrv = new Lanralin.CoreClient.Services.LanralinInfoClient(bind, ed);
                 LanralinCoreStatus status = infoSrv.GetStatus();
                 infoSrv.Abort();
                 if (status == LanralinCoreStatus.OK)
@@ -643,7 +644,13 @@ namespace Lanralin.CoreClient
                     return true;
                 }
             }
-            catch { }
+            catch
+            {
+                if (infoSrv != null)
+                {
+                    infoSrv.Abort();
+                }
+            }
 
             return false;
         }
@@ -1170,6 +1177,7 @@ namespace Lanralin.CoreClient
             m_LanralinTrade.Abort();
             m_LanralinDayService.Abort();
             m_CoreHub.Abort();
+            m_NewsService.Abort();
         }
 
         private bool ReinitServices()

@@ -238,7 +238,14 @@ namespace Lanralin.CoreClient
 			}
 			for (int i = 0; i < users.Length; ++i)
 			{
-				users[i].OnNotifyCoreFile(fi);
+				try
+				{
+					users[i].OnNotifyCoreFile(fi);
+				}
+				catch (Exception ex)
+				{
+					Logger.WriteException(ex, "fail to notify core file " + fi.Name);
+				}
 			}
 		}
 

@@ -171,6 +171,8 @@ namespace Lanralin.CoreClient
 				((DateTime.Now - m_LastProcessTime) < m_AllowPrecessDiff))
 				return;
 
+			m_LastProcessTime = DateTime.Now;
+
 			var filesInfoElm = elm.Element("FilesInfo");
 			if (filesInfoElm == null)
 				return;
@@ -206,22 +208,26 @@ namespace Lanralin.CoreClient
 				// Times are compared as text, so differences below one second do not count.
 				if (FileTime.ToString() != t.ToString())
 				{
-					FileTime = t;
-
           long len = 0;
           if (long.TryParse(strLen, out len))
           {
             FileLength = len;
           }
 					
-					// The owner is told only when a copy really took place.
+					// The owner is told only when a copy really took place; until then FileTime and
+					// LastValue stay as they were, so a later call tries the copy again.
 					if (this.CopyToClient())
 					{
+						FileTime = t;
 						Logger.WriteInfo("FileInfoUser: copy {0} file from {1} to {2}", 
 							FileName , FileLocation, TargetFolder);
 
 						if (m_Owner != null)
 							m_Owner.OnCoreInfoValueChanged(prev, LastValue);
+					}
+					else
+					{
+						this.LastValue = prev;
 					}
 				}
 

@@ -120,10 +120,6 @@ namespace Lanralin.CoreClient
 		}
 		void dowork()
 		{
-			// Read once when the thread starts, so changing ReqFromCoreCount later does not affect
-			// this loop.
-			int cnt = ReqFromCoreCount;
-
 			Stopwatch sw = Stopwatch.StartNew();
 
 			m_LastCleanTime = DateTime.Now;
@@ -131,6 +127,9 @@ namespace Lanralin.CoreClient
 			while (true)
 			{
 				sw.Restart();
+
+				// Read on each pass, so a change of ReqFromCoreCount takes effect on the next batch.
+				int cnt = ReqFromCoreCount;
 
 				List<ISpreadDataSupplier> spreads = new List<ISpreadDataSupplier>();
 				lock (m_DataSpreads)

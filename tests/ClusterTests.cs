@@ -141,6 +141,10 @@ namespace Lanralin.CoreClient.Tests
             Assert.Null(c.IndexToItem(3));
             Assert.Equal(new[] { "POLI" }, c.GetItems().Select(i => i.Symbol));
             Assert.Equal(2, owner.ItemsChanged);
+
+            // an error that comes after Destroy has no owner to tell
+            c.Destroy();
+            c.OnError("!error!EXC!Exception from Core");
         }
     }
 }

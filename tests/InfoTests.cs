@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Xml.Linq;
 using Lanralin.Core;
 using Xunit;
 
@@ -81,6 +82,15 @@ namespace Lanralin.CoreClient.Tests
                 f.Core.UnRegisterCoreClientUser(fileUser);
                 f.Core.UnRegisterCluster(c);
             }
+        }
+
+        [Fact]
+        public void FileInfoUserKeepsItsTimeUntilACopyTakesPlace()
+        {
+            FileInfoUser fileUser = new FileInfoUser(new InfoOwner(), "sectypes.txt", Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString("N")));
+            // no Dir yet, so nothing is copied: the next pass must see the file as changed still
+            fileUser.ProcessResult(XElement.Parse("<CoreInfo><FilesInfo><File Name='sectypes.txt' Length='5' Time='2026-01-02 03:04:05'/></FilesInfo></CoreInfo>"));
+            Assert.Equal((System.DateTime.MinValue, null), (fileUser.FileTime, fileUser.LastValue));
         }
     }
 }

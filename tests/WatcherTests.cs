@@ -9,6 +9,12 @@ namespace Lanralin.CoreClient.Tests
 {
     public class WatcherTests : ICoreFileNotifyUser
     {
+        class Thrower : ICoreFileNotifyUser
+        {
+            public void OnNotifyCoreFile(FileInfo fi) { throw new IOException("busy"); }
+        }
+
+
         readonly List<string> heard = new List<string>();
 
         public void OnNotifyCoreFile(FileInfo fi)
@@ -32,6 +38,9 @@ namespace Lanralin.CoreClient.Tests
             CoreFilesWatcher w = CoreFilesWatcher.Instance;
             w.CheckInterval = 100;
             w.Initialize(dir, "*.txt");
+            // a user that throws, told first, keeps neither this user nor the other files untold
+            Thrower thrower = new Thrower();
+            w.RegisterNotifyUser(thrower);
             w.RegisterNotifyUser(this);
 
             File.WriteAllText(Path.Combine(dir, "new.txt"), "new");
@@ -48,6 +57,7 @@ namespace Lanralin.CoreClient.Tests
             w.Resume();
             Assert.True(CoreFixture.WaitFor(() => Heard("later.txt") == 1));
             w.UnRegisterNotifyUser(this);
+            w.UnRegisterNotifyUser(thrower);
         }
     }
 }
