@@ -92,7 +92,6 @@ namespace Lanralin.CoreClient
             if (core == null)
                 throw new Exception("bad core");
 
-            var p = m_UpdateParams;
             int rs = -1;
             int re = -1;
             int cs = -1;
@@ -100,10 +99,10 @@ namespace Lanralin.CoreClient
 
             lock (m_UpdateParams)
             {
-                rs = p.RowStart;
-                re = p.RowEnd;
-                cs = p.ColumnStart;
-                ce = p.ColumnEnd;
+                rs = m_UpdateParams.RowStart;
+                re = m_UpdateParams.RowEnd;
+                cs = m_UpdateParams.ColumnStart;
+                ce = m_UpdateParams.ColumnEnd;
             }
             
             CellArrayResponse a;
@@ -120,7 +119,7 @@ namespace Lanralin.CoreClient
                 a.Error = "!error!EXC!Exception from Core";
             }
 
-            p.LastUpdate = DateTime.Now;
+            m_UpdateParams.LastUpdate = DateTime.Now;
             return a;
         }
 

@@ -669,7 +669,7 @@ namespace Lanralin.CoreClient
             
             string ret = sessionClient.Login(userid, tokenStr);
 
-            bool success = (ret == null || ret.StartsWith("!error!")? false : true);
+            bool success = ret != null && !ret.StartsWith("!error!");
 
             if (success)
             {
@@ -747,14 +747,14 @@ namespace Lanralin.CoreClient
             OperationDescriptionCollection ops = m_LanralinRT.Endpoint.Contract.Operations;
             foreach (OperationDescription op in ops)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
             }
 
             ops = m_LanralinRT2.Endpoint.Contract.Operations;
             foreach (OperationDescription op in ops)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
             }
 
@@ -766,7 +766,7 @@ namespace Lanralin.CoreClient
             ops = m_LanralinHist.Endpoint.Contract.Operations;
             foreach (OperationDescription op in ops)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
             }
 
@@ -775,7 +775,7 @@ namespace Lanralin.CoreClient
             ops = m_LanralinDayService.Endpoint.Contract.Operations;
             foreach (OperationDescription op in ops)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
             }
 
@@ -787,7 +787,7 @@ namespace Lanralin.CoreClient
             ops = m_LanralinTrade.Endpoint.Contract.Operations;
             foreach (OperationDescription op in ops)
             {
-                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                DataContractSerializerOperationBehavior dataContractBehavior = op.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
             }
 
@@ -2116,8 +2116,7 @@ namespace Lanralin.CoreClient
             }
 
             FieldInfo cachedFi;
-            Dictionary<string, Lanralin.Core.FieldInfo> sync = m_CachedFields;
-            lock (sync)
+            lock (m_CachedFields)
             {
                 if (m_CachedFields.TryGetValue(field, out cachedFi))
                 {
@@ -2138,8 +2137,7 @@ namespace Lanralin.CoreClient
                     FieldInfo fi = m_LanralinRT.GetFieldInfo(SessionId, field);
                     if (fi != null)
                     {
-                        sync = m_CachedFields;
-                        lock (sync)
+                        lock (m_CachedFields)
                         {
                             m_CachedFields[field] = fi;
                         }
@@ -2721,8 +2719,7 @@ namespace Lanralin.CoreClient
                 return "#N/A";
             }
 
-            Object obj = m_SpreadHelper.GetData(func, cellContext, args);
-            return obj;
+            return m_SpreadHelper.GetData(func, cellContext, args);
         }
 
         public void ForceGettingSpreadDataNow()
@@ -2800,8 +2797,7 @@ namespace Lanralin.CoreClient
                 throw new NoServiceException("CreateCluster", "RT");
             }
 
-            string clusterId = "";
-            clusterId = GetNoClusterId();
+            string clusterId = GetNoClusterId();
             ClientCluster c = new ClientCluster(clusterId, this, user);
             c.Query = cluster;
             RefreshCluster(c);
@@ -5041,8 +5037,7 @@ namespace Lanralin.CoreClient
 
             try
             {
-                string ret = m_WebMisc.ItemUrl(SessionId, url, srvkind, string.Empty);
-                return ret;
+                return m_WebMisc.ItemUrl(SessionId, url, srvkind, string.Empty);
             }
             catch (Exception e)
             {
@@ -5081,8 +5076,7 @@ namespace Lanralin.CoreClient
                 throw new NoServiceException("ProcessDownload", "CoreHub");
             }
 
-            Stream ret = m_CoreHub.ProcessDownload(SessionId, id, pos, len);
-            return ret;
+            return m_CoreHub.ProcessDownload(SessionId, id, pos, len);
         }
 
         private void DownloadsTimer(object state)

@@ -22,8 +22,7 @@ namespace Lanralin.CoreClient.Services
 		{
 			try
 			{
-				int id = Channel.StartDownload(sid, resource);
-				return id;
+				return Channel.StartDownload(sid, resource);
 			}
 			catch (Exception ex)
 			{
@@ -37,9 +36,7 @@ namespace Lanralin.CoreClient.Services
 		{
 			try
 			{
-				Stream stream = Channel.ProcessDownload(sid, id, pos, len);
-
-				return stream;
+				return Channel.ProcessDownload(sid, id, pos, len);
 			}
 			catch (Exception ex)
 			{
