@@ -419,7 +419,7 @@ namespace Lanralin.CoreClient
 
             if (!m_NeedSetDownloadsTimer)
             {
-                m_DownloadsKeepAliveTimer.Change(-1, -1);
+                m_DownloadsKeepAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 m_NeedSetDownloadsTimer = true;
             }
 
@@ -438,9 +438,9 @@ namespace Lanralin.CoreClient
 
         void CheckConnectionTimer(object state)
         {
-            m_ConnectionTimer.Change(-1, -1);
+            m_ConnectionTimer.Change(Timeout.Infinite, Timeout.Infinite);
             DoCheckConnection();
-            m_ConnectionTimer.Change(1000, -1);        
+            m_ConnectionTimer.Change(1000, Timeout.Infinite);        
         }
 
         bool IsAnyServiceFaulted()
@@ -961,7 +961,7 @@ namespace Lanralin.CoreClient
             Logger.WriteVerbose("CoreClient.Initialize - after init wcf services");
             
             TimerCallback checkTimerCallback = new TimerCallback(CheckConnectionTimer);
-            m_ConnectionTimer = new System.Threading.Timer(checkTimerCallback, null, 0, -1);           
+            m_ConnectionTimer = new System.Threading.Timer(checkTimerCallback, null, 0, Timeout.Infinite);           
                            
             m_ClusterUpdatesThread = new System.Threading.Thread(new System.Threading.ThreadStart(DoClusterUpdates));
             m_ClusterUpdatesThread.IsBackground = true;
@@ -974,14 +974,14 @@ namespace Lanralin.CoreClient
             StartCoreInfoThread();
 
             TimerCallback callback = new TimerCallback(KeepLanralinDayAlive);
-            m_LanralinDayTimer = new System.Threading.Timer(callback, null, 60000, -1);
+            m_LanralinDayTimer = new System.Threading.Timer(callback, null, 60000, Timeout.Infinite);
 
             callback = new TimerCallback(KeepSpreadAlive);
-            m_SpreadTimer = new System.Threading.Timer(callback, null, 60000, -1);
+            m_SpreadTimer = new System.Threading.Timer(callback, null, 60000, Timeout.Infinite);
             
             // get account names
             callback = new TimerCallback(GetAccountNameTimer);
-            m_AccNameTimer = new System.Threading.Timer(callback, null, -1, -1);
+            m_AccNameTimer = new System.Threading.Timer(callback, null, Timeout.Infinite, Timeout.Infinite);
 
             return true;
         }     
@@ -1072,7 +1072,7 @@ namespace Lanralin.CoreClient
                 m_ChatUrl = chat;
                 m_RssUrl = rss;
 
-                m_TokenTimer = new System.Threading.Timer(TokenTimer, null, 60000, -1);
+                m_TokenTimer = new System.Threading.Timer(TokenTimer, null, 60000, Timeout.Infinite);
 
                 if (downloads != null)
                 {
@@ -1096,7 +1096,7 @@ namespace Lanralin.CoreClient
 
         private void TokenTimer(object state)
         {
-            m_TokenTimer.Change(-1, -1);
+            m_TokenTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
             string token = RefreshDealerToken(m_IISUrl, m_LoginToken);
 
@@ -1106,9 +1106,9 @@ namespace Lanralin.CoreClient
                 Logger.WriteError("Token renewal failed. mesg={0}. iis={1} user={2}", token, m_IISUrl, m_UserId);
                 //must stop timer first since in reconnect we call GetTokenFromDealer which has m_TokenTimer.Dispose()
                 //if it stays here it may call the timer before returning from TokenTimer()
-                m_ConnectionTimer.Change(-1, -1);
+                m_ConnectionTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 ReinitServices(token);
-                m_ConnectionTimer.Change(0, -1);
+                m_ConnectionTimer.Change(0, Timeout.Infinite);
                 return;
             }
 
@@ -1149,7 +1149,7 @@ namespace Lanralin.CoreClient
                 return;
             }
 
-            m_TokenTimer.Change(60000, -1);
+            m_TokenTimer.Change(60000, Timeout.Infinite);
         }
 
         // used for background login, assumes comm in download was working fine    
@@ -1400,7 +1400,7 @@ namespace Lanralin.CoreClient
         {
             if(m_ConnectionTimer != null)
             {
-                m_ConnectionTimer.Change(-1, -1);    
+                m_ConnectionTimer.Change(Timeout.Infinite, Timeout.Infinite);    
             }
                         
             m_OnExit = true;
@@ -2658,7 +2658,7 @@ namespace Lanralin.CoreClient
         #region Spread Service
         void KeepSpreadAlive(object state)
         {
-            m_SpreadTimer.Change(-1, -1);
+            m_SpreadTimer.Change(Timeout.Infinite, Timeout.Infinite);
             try
             {
                 if (!IsRequiredVersion(3.15))
@@ -2675,7 +2675,7 @@ namespace Lanralin.CoreClient
             }
             finally
             {
-                m_SpreadTimer.Change(60000, -1);
+                m_SpreadTimer.Change(60000, Timeout.Infinite);
             }
         }
 
@@ -4860,7 +4860,7 @@ namespace Lanralin.CoreClient
 
         void KeepLanralinDayAlive(object state)
         {
-            m_LanralinDayTimer.Change(-1, -1);
+            m_LanralinDayTimer.Change(Timeout.Infinite, Timeout.Infinite);
             try
             {
                 if (m_ConnectionStatus == ConnectionStatus.Online)
@@ -4873,7 +4873,7 @@ namespace Lanralin.CoreClient
             }
             finally
             {
-                m_LanralinDayTimer.Change(60000, -1);
+                m_LanralinDayTimer.Change(60000, Timeout.Infinite);
             }
         }
         #endregion
@@ -4938,7 +4938,7 @@ namespace Lanralin.CoreClient
             }
 
             m_AccountsToGet.TryAdd(id, true);
-            m_AccNameTimer.Change(10, -1);
+            m_AccNameTimer.Change(10, Timeout.Infinite);
             return "מתעדכן";
         }
 
@@ -5063,7 +5063,7 @@ namespace Lanralin.CoreClient
             {
                 m_NeedSetDownloadsTimer = false;
                 TimerCallback cb = new TimerCallback(DownloadsTimer);
-                m_DownloadsKeepAliveTimer = new Timer(cb, null, 60000, -1);
+                m_DownloadsKeepAliveTimer = new Timer(cb, null, 60000, Timeout.Infinite);
             }
 
             return ret;
@@ -5086,7 +5086,7 @@ namespace Lanralin.CoreClient
                 throw new NoServiceException("DownloadsTimer", "CoreHub");
             }
 
-            m_DownloadsKeepAliveTimer.Change(-1, -1);
+            m_DownloadsKeepAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
             XElement offlist = m_CoreHub.GetDownloadInfo(SessionId);
 
@@ -5103,7 +5103,7 @@ namespace Lanralin.CoreClient
                 }
             }
 
-            m_DownloadsKeepAliveTimer.Change(60000, -1);
+            m_DownloadsKeepAliveTimer.Change(60000, Timeout.Infinite);
         }
 
         #endregion

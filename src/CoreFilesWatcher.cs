@@ -88,7 +88,7 @@ namespace Lanralin.CoreClient
 		public void Suspend()
 		{
 			// Infinite due time and period stop the timer until Resume is called.
-			m_Timer.Change(-1, -1);
+			m_Timer.Change(Timeout.Infinite, Timeout.Infinite);
 		}
 
 		public void Resume()
@@ -97,7 +97,7 @@ namespace Lanralin.CoreClient
 			{
 				// One-shot: the next check runs CheckInterval ms later, and each callback re-arms
 				// it through its finally block.
-				m_Timer.Change(CheckInterval, -1);
+				m_Timer.Change(CheckInterval, Timeout.Infinite);
 			}
 		}
 
