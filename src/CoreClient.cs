@@ -3507,19 +3507,19 @@ namespace Lanralin.CoreClient
 
             Dictionary<Tuple<int, int>, RTCell> dict = new Dictionary<Tuple<int,int>, RTCell>();
 
-            int rowsPerChuck = chunk;
-            if (rowsPerChuck * colCount >= Cluster.MaxClusterUpdates)
+            int rowsPerChunk = chunk;
+            if (rowsPerChunk * colCount >= Cluster.MaxClusterUpdates)
             {
-                rowsPerChuck = (Cluster.MaxClusterUpdates / colCount) - 1;
+                rowsPerChunk = (Cluster.MaxClusterUpdates / colCount) - 1;
             }
 
-            if(rowsPerChuck < 1)
+            if(rowsPerChunk < 1)
             {
                 ret.Error = "!error!INT!Too many columns";
                 return ret;
             }
 
-            progress(string.Format("Filtering Done. Getting values for {0} rows and {1} columns in chunks of {2} rows", rowCount, colCount, rowsPerChuck));
+            progress(string.Format("Filtering Done. Getting values for {0} rows and {1} columns in chunks of {2} rows", rowCount, colCount, rowsPerChunk));
             while (rowStart <= rowCount || rowCount == -1)
             {
                 int rowEnd = -1;
@@ -3527,9 +3527,9 @@ namespace Lanralin.CoreClient
                 {
                     rowEnd = rowCount;
                 }
-                if (rowEnd == -1 || rowEnd - rowStart >= rowsPerChuck)
+                if (rowEnd == -1 || rowEnd - rowStart >= rowsPerChunk)
                 {
-                    rowEnd = rowStart + rowsPerChuck - 1;
+                    rowEnd = rowStart + rowsPerChunk - 1;
                 }
 
                 CellArrayResponse resp = GetClusterUpdatesInternal(clusterId, rowStart, rowEnd, 0, 0);
@@ -4419,25 +4419,25 @@ namespace Lanralin.CoreClient
                         //skip null items like Json/CoreHist
                         continue;
                     }
-                    LanralinTradeRequest hdr = user.GetRequest();
-                    reqs.Add(hdr);
-                    tclients.Add(hdr.Symbol, user);
+                    LanralinTradeRequest req = user.GetRequest();
+                    reqs.Add(req);
+                    tclients.Add(req.Symbol, user);
                 }
 
                 m_NextTradeUpdate = DateTime.Now.AddMilliseconds(LanralinItemTradesClient.CoreUpdateInterval);
-                MultiLanralinTradeRequest mhdr = new MultiLanralinTradeRequest(reqs);
-                MultiLanralinTradeExResponse mhdres = MultiGetTradesEx(mhdr);
+                MultiLanralinTradeRequest multiReq = new MultiLanralinTradeRequest(reqs);
+                MultiLanralinTradeExResponse multiRes = MultiGetTradesEx(multiReq);
 
-                if (mhdres == null || mhdres.Responses == null || !string.IsNullOrEmpty(mhdres.Error))
+                if (multiRes == null || multiRes.Responses == null || !string.IsNullOrEmpty(multiRes.Error))
                 {
                     Logger.WriteVerbose("DoTradesData: response Error");
                     TradeUpdatesEvent.WaitOne(interval);
                     continue;
                 }
 
-                for (int i = 0; i < mhdres.Responses.Length; i++)
+                for (int i = 0; i < multiRes.Responses.Length; i++)
                 {
-                    LanralinTradeExResponse resp = mhdres.Responses[i];
+                    LanralinTradeExResponse resp = multiRes.Responses[i];
                     if (resp.Error != "")
                     {
                         continue;

@@ -52,7 +52,7 @@ namespace Lanralin.CoreClient
 			m_Timer = new Timer(new TimerCallback(TimerFilesChanged));
 		}
 
-		public void Initialize(string targetFolder, string patterm)
+		public void Initialize(string targetFolder, string pattern)
 		{
 			ClientDown = targetFolder;
 
@@ -68,7 +68,7 @@ namespace Lanralin.CoreClient
 				Directory.CreateDirectory(ClientDown);
 			}
 
-			Pattern = patterm;
+			Pattern = pattern;
 			if (string.IsNullOrEmpty(Pattern))
 				Pattern = "*.*";
 

@@ -114,7 +114,7 @@ namespace Lanralin.CoreClient
 		/// <summary>
 		/// Server file info is handled at most once a minute.
 		/// </summary>
-		TimeSpan m_AllowPrecessDiff = new TimeSpan(0, 1, 0);
+		TimeSpan m_AllowProcessDiff = new TimeSpan(0, 1, 0);
 
 		public FileInfoUser(ICoreInfoUserOwner owner, string fname, string targetFolder)
 			: base(owner)
@@ -168,7 +168,7 @@ namespace Lanralin.CoreClient
 		public override void ProcessResult(XElement elm)
 		{
 			if ((m_LastProcessTime != DateTime.MinValue) && 
-				((DateTime.Now - m_LastProcessTime) < m_AllowPrecessDiff))
+				((DateTime.Now - m_LastProcessTime) < m_AllowProcessDiff))
 				return;
 
 			m_LastProcessTime = DateTime.Now;

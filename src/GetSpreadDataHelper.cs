@@ -62,7 +62,7 @@ namespace Lanralin.CoreClient
 
 		internal GetSpreadDataHelper()
 		{
-			m_Thread = new Thread(new ThreadStart(dowork));
+			m_Thread = new Thread(new ThreadStart(DoWork));
 			m_Thread.IsBackground = true;
 			m_Thread.Name = "GetSpreadDataThread";
 			m_Thread.Start();
@@ -90,9 +90,9 @@ namespace Lanralin.CoreClient
 		/// </summary>
 		internal object GetData(string func, string cellContext, string[] args)
 		{
-			var kkk = new SpreadFuncInfo(func, args, cellContext);
+			var key = new SpreadFuncInfo(func, args, cellContext);
 			SpreadResult res;
-			if (m_DataCache.TryGetValue(kkk, out res))
+			if (m_DataCache.TryGetValue(key, out res))
 			{
 				if ((DateTime.Now - res.LastAccess).TotalSeconds <= 30)
 				{
@@ -118,7 +118,7 @@ namespace Lanralin.CoreClient
 			get { return this.m_ReqFromCoreCount; }
 			set { m_ReqFromCoreCount = Math.Max(100, value); }
 		}
-		void dowork()
+		void DoWork()
 		{
 			Stopwatch sw = Stopwatch.StartNew();
 

@@ -83,8 +83,8 @@ namespace Lanralin.CoreClient
             }
         }
 
-        public void OnDataUpdate(TradeInfoExList updates, bool totalRefresh, TradeInfoEx totaInfo) {
-            TotalTrade = totaInfo;
+        public void OnDataUpdate(TradeInfoExList updates, bool totalRefresh, TradeInfoEx totalInfo) {
+            TotalTrade = totalInfo;
 
             if (totalRefresh)
             {
@@ -116,7 +116,7 @@ namespace Lanralin.CoreClient
                 OnItemDataUpdate(clients[i], totalRefresh, TotalTrade);
         }
 
-        private void OnItemDataUpdate(LanralinTradeClient client, bool totalRefresh, TradeInfoEx totaInfo) {
+        private void OnItemDataUpdate(LanralinTradeClient client, bool totalRefresh, TradeInfoEx totalInfo) {
             if (!client.Active) return;
 
             var updates = new TradeInfoExList();
@@ -134,7 +134,7 @@ namespace Lanralin.CoreClient
                 // to 7 when it holds 5 and the list holds 8.
                 updates.AddRange(m_Values.GetRange(client.LastUpdatesCount, m_Values.Count - client.LastUpdatesCount).ToArray());
             }
-            client.OnDataUpdate(updates, totalRefresh, totaInfo);
+            client.OnDataUpdate(updates, totalRefresh, totalInfo);
         }
 
 

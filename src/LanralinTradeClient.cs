@@ -65,9 +65,9 @@ namespace Lanralin.CoreClient
         /// An empty incremental batch returns before the owner is notified. A total refresh always
         /// notifies, even when it is empty.
         /// </summary>
-        public void OnDataUpdate(TradeInfoExList updates, bool totalRefresh, TradeInfoEx totaInfo) {
+        public void OnDataUpdate(TradeInfoExList updates, bool totalRefresh, TradeInfoEx totalInfo) {
             lock (this) {
-                TotalTrade = totaInfo;
+                TotalTrade = totalInfo;
                 if (totalRefresh)
                     m_Values = updates;
                 else
